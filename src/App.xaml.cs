@@ -1,0 +1,5 @@
+namespace QuavoVel;
+
+public partial class App : System.Windows.Application
+{
+}
