@@ -11,10 +11,14 @@ public sealed class SendDBToFTP
     private const int Port = 21;
     private const string User = "backup-uploader";
     private readonly FileBackupLogger _logger;
+    private readonly string _host;
+    private readonly int _port;
 
-    public SendDBToFTP(FileBackupLogger logger)
+    public SendDBToFTP(FileBackupLogger logger, string host = Host, int port = Port)
     {
         _logger = logger;
+        _host = host;
+        _port = port;
     }
 
     public async Task<OperationResult> UploadAsync(string filePath, string password, IProgress<double> progress, CancellationToken cancellationToken = default)
@@ -34,7 +38,7 @@ public sealed class SendDBToFTP
 
         try
         {
-            using var control = new FtpControlConnection(Host, Port, _logger);
+            using var control = new FtpControlConnection(_host, _port, _logger);
             await control.ConnectAsync(cancellationToken);
             await control.ExpectAsync("220", cancellationToken);
 
