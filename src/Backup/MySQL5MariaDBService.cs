@@ -6,7 +6,7 @@ namespace QuavoVel.Backup;
 
 public sealed class MySQL5MariaDBService
 {
-    public const string ServiceName = "MySQL5";
+    private const string ServiceName = "MySQL5";
     private static readonly TimeSpan StateTimeout = TimeSpan.FromSeconds(60);
     private readonly FileBackupLogger _logger;
 
@@ -64,9 +64,10 @@ public sealed class MySQL5MariaDBService
         try
         {
             using var controller = new ServiceController(ServiceName);
-            if (controller.Status != target)
+            var status = controller.Status;
+            if (status != target)
             {
-                _logger.Info($"Zmiana stanu usługi {ServiceName}: {controller.Status} -> {target}.");
+                _logger.Info($"Zmiana stanu usługi {ServiceName}: {status} -> {target}.");
                 change(controller);
                 controller.WaitForStatus(target, StateTimeout);
             }
