@@ -12,7 +12,7 @@ namespace QuavoVel;
 
 public partial class MainWindow
 {
-    private const string InstallerUrl = "http://downloads.example/dravolia/Dravolia-install.exe";
+    private const string InstallerUrl = "https://downloads.example/dravolia/Dravolia-install.exe";
     private const string InstalledAppPath = @"C:\Dravolia\dravolia.exe";
 
     private readonly string _applicationDirectory = AppContext.BaseDirectory;

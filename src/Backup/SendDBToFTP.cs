@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 
 namespace QuavoVel.Backup;
@@ -41,6 +43,9 @@ public sealed class SendDBToFTP
             using var control = new FtpControlConnection(_host, _port, _logger);
             await control.ConnectAsync(cancellationToken);
             await control.ExpectAsync("220", cancellationToken);
+            await control.CommandAsync("AUTH TLS", cancellationToken);
+            await control.ExpectAsync("234", cancellationToken);
+            await control.StartTlsAsync(cancellationToken);
 
             await control.CommandAsync("USER " + User, cancellationToken);
             await control.ExpectAnyAsync(["331", "230"], cancellationToken);
@@ -50,6 +55,11 @@ public sealed class SendDBToFTP
                 await control.ExpectAsync("230", cancellationToken);
             }
 
+            await control.CommandAsync("PBSZ 0", cancellationToken);
+            await control.ExpectAsync("200", cancellationToken);
+            await control.CommandAsync("PROT P", cancellationToken);
+            await control.ExpectAsync("200", cancellationToken);
+
             await control.CommandAsync("TYPE I", cancellationToken);
             await control.ExpectAsync("200", cancellationToken);
 
@@ -57,7 +67,7 @@ public sealed class SendDBToFTP
             await control.CommandAsync("STOR " + remoteFileName, cancellationToken);
             await control.ExpectAnyAsync(["125", "150"], cancellationToken);
 
-            await using (var dataStream = dataClient.GetStream())
+            await using (var dataStream = await control.AuthenticateAsync(dataClient.GetStream(), cancellationToken))
             await using (var source = File.OpenRead(filePath))
             {
                 var buffer = new byte[81920];
@@ -74,6 +84,8 @@ public sealed class SendDBToFTP
                     uploaded += read;
                     progress.Report(uploaded * 100.0 / localFile.Length);
                 }
+
+                await dataStream.ShutdownAsync();
             }
 
             await control.ExpectAsync("226", cancellationToken);
@@ -90,7 +102,7 @@ public sealed class SendDBToFTP
             progress.Report(100);
             return OperationResult.Ok("Dane zostały przesłane do serwisu.");
         }
-        catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or InvalidOperationException or AuthenticationException)
         {
             _logger.Error("Błąd wysyłki FTP.", ex);
             return OperationResult.Fail("Nie udało się wysłać pliku na FTP: " + ex.Message);
@@ -133,6 +145,21 @@ public sealed class SendDBToFTP
             var stream = _client.GetStream();
             _reader = new StreamReader(stream, Encoding.ASCII);
             _writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+        }
+
+        // After "AUTH TLS" the commands, the password and the replies go through TLS.
+        public async Task StartTlsAsync(CancellationToken cancellationToken)
+        {
+            var stream = await AuthenticateAsync(_client!.GetStream(), cancellationToken);
+            _reader = new StreamReader(stream, Encoding.ASCII);
+            _writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+        }
+
+        public async Task<SslStream> AuthenticateAsync(Stream stream, CancellationToken cancellationToken)
+        {
+            var tls = new SslStream(stream);
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = _host }, cancellationToken);
+            return tls;
         }
 
         public async Task CommandAsync(string command, CancellationToken cancellationToken)

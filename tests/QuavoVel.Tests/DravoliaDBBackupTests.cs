@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using QuavoVel.Backup;
 using Xunit;
 
@@ -115,6 +117,20 @@ public sealed class DravoliaDBBackupTests : IDisposable
         Assert.True(File.Exists(Path.Combine(ftp.Directory, Path.GetFileName(result.Value!))));
     }
 
+    [Fact]
+    public async Task FtpServerWithoutTlsGetsNeitherPasswordNorFile()
+    {
+        WriteIni(DbPassword);
+        using var ftp = new FtpServer(tls: false);
+
+        var result = await RunAsync(ftp.Port, uploadPassword: FtpPassword);
+
+        Assert.False(result.Success);
+        Assert.Equal(["upload", "retry"], _asked);
+        Assert.Empty(Directory.GetFiles(ftp.Directory));
+        Assert.DoesNotContain("PASS", File.ReadAllText("quavovel.log"));
+    }
+
     private Task<OperationResult<string>> RunAsync(
         int ftpPort = 21,
         Func<ServerCredentials, ServerCredentials?>? settings = null,
@@ -132,7 +148,7 @@ public sealed class DravoliaDBBackupTests : IDisposable
             current => Ask("settings", settings is null ? null : settings(current)),
             () => Ask("start", startServer),
             () => Ask("upload", uploadPassword),
-            _ => Ask("retry", retryPassword is not null),
+            _ => Ask("retry", retryPassword is not null && !_asked.Contains("retry")),
             () => Ask("password", retryPassword),
             new SynchronousProgress(_progress),
             (name, value) => _output.Add($"{name} = {value}"));
@@ -162,20 +178,51 @@ public sealed class DravoliaDBBackupTests : IDisposable
         public void Report(double value) => values.Add(value);
     }
 
-    // Debian's python3-pyftpdlib on 127.0.0.1, with the user that SendDBToFTP logs in as.
+    // Debian's python3-pyftpdlib on 127.0.0.1, with the user that SendDBToFTP logs in as. With tls, it takes
+    // nothing but FTP over TLS, with a certificate for 127.0.0.1 that this user's root store trusts meanwhile.
     private sealed class FtpServer : IDisposable
     {
-        private readonly Process _process;
+        private const string Script = """
+            import sys
+            from pyftpdlib.authorizers import DummyAuthorizer
+            from pyftpdlib.handlers import FTPHandler, TLS_FTPHandler
+            from pyftpdlib.servers import FTPServer
+            port, directory, password, certfile = sys.argv[1:]
+            handler = TLS_FTPHandler if certfile else FTPHandler
+            handler.authorizer = DummyAuthorizer()
+            handler.authorizer.add_user("backup-uploader", password, directory, perm="elradfmw")
+            handler.certfile = certfile
+            handler.tls_control_required = handler.tls_data_required = True
+            FTPServer(("127.0.0.1", int(port)), handler).serve_forever()
+            """;
 
-        public FtpServer()
+        private readonly Process _process;
+        private readonly X509Certificate2? _certificate;
+
+        public FtpServer(bool tls = true)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
+            var certFile = string.Empty;
+            if (tls)
+            {
+                using var key = RSA.Create(2048);
+                var request = new CertificateRequest("CN=QuavoVel " + Port, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddIpAddress(IPAddress.Loopback);
+                request.CertificateExtensions.Add(names.Build());
+                _certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+                certFile = Directory + "-cert.pem";
+                File.WriteAllText(certFile, _certificate.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem());
+                using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+                roots.Add(_certificate);
+            }
+
             _process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(), "-u", "backup-uploader", "-P", FtpPassword, "-d", Directory, "-w"])
+                ["-c", Script, Port.ToString(), Directory, FtpPassword, certFile])
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
@@ -206,6 +253,12 @@ public sealed class DravoliaDBBackupTests : IDisposable
             _process.Kill();
             _process.WaitForExit();
             System.IO.Directory.Delete(Directory, recursive: true);
+            if (_certificate is not null)
+            {
+                using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+                roots.Remove(_certificate);
+                File.Delete(Directory + "-cert.pem");
+            }
         }
     }
 }
