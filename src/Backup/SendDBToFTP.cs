@@ -142,15 +142,17 @@ public sealed class SendDBToFTP
         {
             _client = new TcpClient();
             await _client.ConnectAsync(_host, _port, cancellationToken);
-            var stream = _client.GetStream();
-            _reader = new StreamReader(stream, Encoding.ASCII);
-            _writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+            UseStream(_client.GetStream());
         }
 
         // After "AUTH TLS" the commands, the password and the replies go through TLS.
         public async Task StartTlsAsync(CancellationToken cancellationToken)
         {
-            var stream = await AuthenticateAsync(_client!.GetStream(), cancellationToken);
+            UseStream(await AuthenticateAsync(_client!.GetStream(), cancellationToken));
+        }
+
+        private void UseStream(Stream stream)
+        {
             _reader = new StreamReader(stream, Encoding.ASCII);
             _writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
         }
